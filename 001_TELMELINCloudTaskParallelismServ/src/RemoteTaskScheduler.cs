@@ -144,7 +144,7 @@ namespace TELMELIN.CloudTaskParallelism.Server.Runtime
 					// No further access
 					_scheduledTaskPackages.Remove(taskPackageId); 
 				}
-				else if(result.Status == RemoteTaskStatus.RanToCompletion)
+				else if(result.Status == RemoteTaskStatus.Completed)
 				{
 					result.Results = _CollectResults(
 						scheduledTaskPackage);
@@ -185,7 +185,7 @@ namespace TELMELIN.CloudTaskParallelism.Server.Runtime
 			}
 
 			// All RanToCompletion
-			return RemoteTaskStatus.RanToCompletion;
+			return RemoteTaskStatus.Completed;
 		}
 
 		// Collect the results of a group of tasks.

@@ -119,7 +119,7 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 			// On failure or cancellation, the output files are not read and all files are deleted.
 			if (jobState == JobState.Canceled || jobState == JobState.Failed)
 			{
-				results = new RemoteTaskResults { Status = RemoteTaskStatus.Failure };
+				results = new RemoteTaskResults { Status = RemoteTaskStatus.Faulted };
 				_CleanupJob(job);
 			}
 			else if (jobState == JobState.Finished)
@@ -136,13 +136,13 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 						}
 					}
 				}
-				results = new RemoteTaskResults { Status = RemoteTaskStatus.Successful, Results = resultList };
+				results = new RemoteTaskResults { Status = RemoteTaskStatus.Completed, Results = resultList };
 				_CleanupJob(job);
 				_TraceInformation("HPC job terminated");
 			}
 			else
 			{
-				results = new RemoteTaskResults { Status = RemoteTaskStatus.Retry };
+				results = new RemoteTaskResults { Status = RemoteTaskStatus.Running };
 			}
 			return results;
 		}

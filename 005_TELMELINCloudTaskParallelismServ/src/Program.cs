@@ -61,6 +61,12 @@ namespace TELMELIN.CloudTaskParallelism.Server.Hpc.TaskKernel
                 // Write RemoteTaskResults package to 'resultDataSteam'
                 var resultDataSerializer = new XmlSerializer(typeof(RemoteTaskResults));
                 resultDataSerializer.Serialize(resultDataSteam, results);
+
+                // A package that did not complete fails the HPC task, and with it the job.
+                if (results.Status != RemoteTaskStatus.Completed)
+                {
+                    Environment.ExitCode = 1;
+                }
             }
 
             // Trace

@@ -22,7 +22,7 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.DataStructures
         /// Inverse of Concatenate. An empty input gives a negative array size and throws before
         /// first is assigned.
         /// </summary>
-        public static void SplitFirst<T>(T[] input, out T first, out T[] rest)
+        public static void SplitFirst<T>(this T[] input, out T first, out T[] rest)
         {
             rest = new T[input.Length - 1];
             first = input[0];

@@ -183,6 +183,18 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
             {
                 ilGenerator.Emit( opCode, (ConstructorInfo)operand );
             }
+            else if ( operand is Type )
+            {
+                ilGenerator.Emit( opCode, (Type)operand );
+            }
+            else if ( operand is FieldInfo )
+            {
+                ilGenerator.Emit( opCode, (FieldInfo)operand );
+            }
+            else if ( operand is string )
+            {
+                ilGenerator.Emit( opCode, (string)operand );
+            }
             else if ( operand is MsilSwitchOperand )
             {
                 ilGenerator.Emit( opCode, instruction.TargetLabels );
@@ -201,6 +213,10 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
                 else if ( operandType == typeof(int) )
                 {
                     ilGenerator.Emit( opCode, (int)operand );
+                }
+                else if ( operandType == typeof(long) )
+                {
+                    ilGenerator.Emit( opCode, (long)operand );
                 }
                 else if ( operandType == typeof(byte) )
                 {

@@ -99,6 +99,10 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
                 {
                     _writer.WriteInt32( (int)operand );
                 }
+                else if ( operandType == typeof(long) )
+                {
+                    _writer.WriteInt64( (long)operand );
+                }
                 else if ( operandType == typeof(byte) )
                 {
                     _writer.WriteByte( (byte)operand );

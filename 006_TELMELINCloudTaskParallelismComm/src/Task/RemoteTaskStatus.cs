@@ -20,7 +20,7 @@ namespace TELMELIN.CloudTaskParallelism.Common.Contracts.Task
         [EnumMember]
         Completed,
         [EnumMember]
-        Error
+        Faulted
     }
 
  

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using TELMELIN.CloudTaskParallelism.Client.Runtime;
+using TELMELIN.CloudTaskParallelism.Common.Util.Exceptions;
+using Xunit;
+
+namespace TELMELIN.CloudTaskParallelism.Tests
+{
+    public class Counter
+    {
+        public int Value;
+        public string Name;
+    }
+
+    public static class Totals
+    {
+        public static int Total;
+    }
+
+    public struct Pair
+    {
+        public int First;
+        public int Second;
+    }
+
+    public interface IShape
+    {
+        int Area();
+    }
+
+    /// <summary>
+    /// The client jobs, through the public surface against the running service.
+    /// </summary>
+    [Collection("Service")]
+    public class ClientJobTests
+    {
+        private ServiceFixture _service;
+
+        public ClientJobTests(ServiceFixture service)
+        {
+            _service = service;
+        }
+
+        [Fact]
+        public void ParallelLoopsGiveEveryResultInOrder()
+        {
+            Distribution distribution = new Distribution(_service.ServiceUri, _service.Token);
+            List<string> seen = new List<string>();
+
+            distribution.ParallelFor(3, 7, i => i * i, (i, result) => seen.Add(i + "=" + result));
+            distribution.ParallelFor(5000000000L, 5000000003L, i => i % 1000, (i, result) => seen.Add(i + "=" + result));
+            distribution.ParallelForEach(new[] { "a", "bcd", "ef" }, s => s.Length, (s, result) => seen.Add(s + "=" + result));
+
+            Assert.Equal(new[] { "3=9", "4=16", "5=25", "6=36", "5000000000=0", "5000000001=1", "5000000002=2", "a=1", "bcd=3", "ef=2" }, seen);
+        }
+
+        [Fact]
+        public void SideEffectsLandOnTheCallersObjects()
+        {
+            Distribution distribution = new Distribution(_service.ServiceUri, _service.Token);
+            int[] squares = new int[5];
+            Counter counter = new Counter { Value = 1, Name = "before" };
+            Totals.Total = 0;
+
+            distribution.ParallelFor(0, 5, i => { squares[i] = i * i; });
+            distribution.Invoke(DistributedTask.New(c => { c.Value = c.Value + 6; c.Name = "after"; }, counter));
+            distribution.Invoke(DistributedTask.New(() => { Totals.Total = 12; }));
+
+            Assert.Equal(new[] { 0, 1, 4, 9, 16 }, squares);
+            Assert.Equal(7, counter.Value);
+            Assert.Equal("after", counter.Name);
+            Assert.Equal(12, Totals.Total);
+        }
+
+        [Fact]
+        public void TwoTasksChangingOneElementAreADataRace()
+        {
+            Distribution distribution = new Distribution(_service.ServiceUri, _service.Token);
+            int[] shared = new int[1];
+            Action<int> write = i => { shared[0] = i; };
+            DistributedTask first = DistributedTask.New(write, 1);
+            DistributedTask second = DistributedTask.New(write, 2);
+
+            distribution.Start(first, second);
+
+            Assert.Throws<Exception>(() => distribution.Await(first, second));
+            Assert.Equal(DistributedTask.TaskStatus.Completed, first.Status);
+            Assert.Equal(DistributedTask.TaskStatus.Faulted, second.Status);
+            Assert.Equal(1, shared[0]);
+        }
+
+        [Fact]
+        public void ExplicitTasksRunOnceAndOnlyWhenStarted()
+        {
+            Distribution distribution = new Distribution(_service.ServiceUri, _service.Token);
+            DistributedTask<int> none = DistributedTask.New(() => 42);
+            DistributedTask<int> one = DistributedTask.New((int x) => x + 1, 9);
+            DistributedTask<int> two = DistributedTask.New((int x, int y) => x * y, 6, 7);
+
+            Assert.Throws<Exception>(() => none.Wait());
+
+            distribution.Start(none, one, two);
+            distribution.Await(none, one, two);
+
+            Assert.Equal(DistributedTask.TaskStatus.Completed, two.Status);
+            Assert.Equal(new[] { 42, 10, 42 }, new[] { none.Result, one.Result, two.Result });
+            Assert.Throws<Exception>(() => distribution.Start(one));
+        }
+
+        [Fact]
+        public void FaultsReachTheCaller()
+        {
+            Distribution distribution = new Distribution(_service.ServiceUri, _service.Token);
+            DistributedTask<int> throwing = DistributedTask.New((int x) => 10 / x, 0);
+            DistributedTask<int> usingStruct = DistributedTask.New(() => new Pair { First = 1, Second = 2 }.Second);
+            DistributedTask<int> usingInterface = DistributedTask.New((IShape shape) => shape.Area(), null);
+
+            Assert.Throws<Exception>(() => distribution.Invoke(throwing));
+            Assert.Equal(DistributedTask.TaskStatus.Faulted, throwing.Status);
+
+            Assert.Throws<NonDistributableException>(() => distribution.Start(usingStruct));
+            Assert.Throws<NonDistributableException>(() => distribution.Start(usingInterface));
+            Assert.Equal(DistributedTask.TaskStatus.Created, usingStruct.Status);
+            Assert.Equal(DistributedTask.TaskStatus.Created, usingInterface.Status);
+        }
+    }
+}
