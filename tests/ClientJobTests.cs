@@ -59,34 +59,39 @@ namespace TELMELIN.CloudTaskParallelism.Tests
         {
             Distribution distribution = new Distribution(_service.ServiceUri, _service.Token);
             int[] squares = new int[5];
-            Counter counter = new Counter { Value = 1, Name = "before" };
+            Counter[] counters = { new Counter { Value = 1, Name = "before" }, new Counter { Value = 2, Name = "before" } };
             Totals.Total = 0;
 
             distribution.ParallelFor(0, 5, i => { squares[i] = i * i; });
-            distribution.Invoke(DistributedTask.New(c => { c.Value = c.Value + 6; c.Name = "after"; }, counter));
-            distribution.Invoke(DistributedTask.New(() => { Totals.Total = 12; }));
+            distribution.ParallelForEach(counters, c => { c.Value = c.Value * 10; c.Name = "after"; });
+            distribution.ParallelFor(0, 3, i => { Totals.Total = 12; });
 
             Assert.Equal(new[] { 0, 1, 4, 9, 16 }, squares);
-            Assert.Equal(7, counter.Value);
-            Assert.Equal("after", counter.Name);
+            Assert.Equal(new object[] { 10, "after", 20, "after" }, new object[] { counters[0].Value, counters[0].Name, counters[1].Value, counters[1].Name });
             Assert.Equal(12, Totals.Total);
         }
 
         [Fact]
-        public void TwoTasksChangingOneElementAreADataRace()
+        public void TwoTasksChangingOneElementOrFieldAreADataRace()
         {
             Distribution distribution = new Distribution(_service.ServiceUri, _service.Token);
             int[] shared = new int[1];
-            Action<int> write = i => { shared[0] = i; };
-            DistributedTask first = DistributedTask.New(write, 1);
-            DistributedTask second = DistributedTask.New(write, 2);
+            Counter counter = new Counter();
+            Action<int> writeElement = i => { shared[0] = i; };
+            Action<int> writeField = i => { counter.Value = i; };
 
-            distribution.Start(first, second);
+            foreach (Action<int> write in new[] { writeElement, writeField })
+            {
+                DistributedTask first = DistributedTask.New(write, 1);
+                DistributedTask second = DistributedTask.New(write, 2);
 
-            Assert.Throws<Exception>(() => distribution.Await(first, second));
-            Assert.Equal(DistributedTask.TaskStatus.Completed, first.Status);
-            Assert.Equal(DistributedTask.TaskStatus.Faulted, second.Status);
-            Assert.Equal(1, shared[0]);
+                distribution.Start(first, second);
+
+                Assert.Throws<Exception>(() => distribution.Await(first, second));
+                Assert.Equal(DistributedTask.TaskStatus.Completed, first.Status);
+                Assert.Equal(DistributedTask.TaskStatus.Faulted, second.Status);
+            }
+            Assert.Equal(new[] { 1, 1 }, new[] { shared[0], counter.Value });
         }
 
         [Fact]

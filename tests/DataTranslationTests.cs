@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using TELMELIN.CloudTaskParallelism.Common.Util.Compression;
+using TELMELIN.CloudTaskParallelism.Common.Util.Exceptions;
 using TELMELIN.CloudTaskParallelism.Common.Util.PortableData;
 using TELMELIN.CloudTaskParallelism.Common.Util.ReaderWriter;
 using Xunit;
@@ -75,6 +76,7 @@ namespace TELMELIN.CloudTaskParallelism.Tests
 
             Assert.Equal("Invalid format. Not end of code", Assert.Throws<Exception>(() => new DataInternalizer(descriptor, trailing, false)).Message);
             Assert.Equal("Invalid format. Reference out of range", Assert.Throws<Exception>(() => new DataInternalizer(descriptor, outOfRange, false)).Message);
+            Assert.Throws<NonDistributableException>(() => new DataExternalizer(descriptor, new object[] { new Counter() }));
         }
     }
 }

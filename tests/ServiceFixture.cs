@@ -26,14 +26,13 @@ namespace TELMELIN.CloudTaskParallelism.Tests
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardInput = true;
             startInfo.RedirectStandardOutput = true;
-            startInfo.RedirectStandardError = true;
 
             _service = Process.Start(startInfo);
             _service.OutputDataReceived += (sender, e) => _OnOutput(e.Data);
             _service.BeginOutputReadLine();
 
             if (!_listening.WaitOne(TimeSpan.FromSeconds(60)))
-                throw new Exception("The service did not start: " + string.Join("\n", Output) + _service.StandardError.ReadToEnd());
+                throw new Exception("The service did not start: " + string.Join("\n", Output));
         }
 
         public string ServiceUri { get; private set; }

@@ -41,9 +41,7 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.PortableData
         {
             _dataDescriptor = dataDescriptor;
             _inputValues = valueArray;
-            // Objects must be numbered before anything is written, since every object reference is
-            // written as an index into this list.
-            _objectList = _CollectReachableObjects(inputObjectList);
+            _objectList = inputObjectList;
             _EmitPortableData();
         }
 
@@ -74,6 +72,9 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.PortableData
         {
             try
             {
+                // Objects must be numbered before anything is written, since every object
+                // reference is written as an index into this list.
+                _objectList = _CollectReachableObjects(_objectList);
                 _EmitObjectList();
                 _EmitFieldList();
                 _EmitArrayList();
