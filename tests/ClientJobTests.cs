@@ -60,15 +60,20 @@ namespace TELMELIN.CloudTaskParallelism.Tests
             Distribution distribution = new Distribution(_service.ServiceUri, _service.Token);
             int[] squares = new int[5];
             Counter[] counters = { new Counter { Value = 1, Name = "before" }, new Counter { Value = 2, Name = "before" } };
+            Counter found = new Counter { Value = -1 };
+            int[] hay = { 4, 8, 15, 16, 23, 42 };
             Totals.Total = 0;
 
             distribution.ParallelFor(0, 5, i => { squares[i] = i * i; });
             distribution.ParallelForEach(counters, c => { c.Value = c.Value * 10; c.Name = "after"; });
             distribution.ParallelFor(0, 3, i => { Totals.Total = 12; });
+            int totalWhenAllWrite = Totals.Total;
+            distribution.ParallelFor(0, 4, i => { if (i == 2) Totals.Total = 77; });
+            distribution.ParallelFor(0, 6, i => { if (hay[i] == 15) found.Value = i; });
 
             Assert.Equal(new[] { 0, 1, 4, 9, 16 }, squares);
             Assert.Equal(new object[] { 10, "after", 20, "after" }, new object[] { counters[0].Value, counters[0].Name, counters[1].Value, counters[1].Name });
-            Assert.Equal(12, Totals.Total);
+            Assert.Equal(new[] { 12, 77, 2 }, new[] { totalWhenAllWrite, Totals.Total, found.Value });
         }
 
         [Fact]

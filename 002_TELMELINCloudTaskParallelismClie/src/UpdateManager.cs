@@ -14,9 +14,9 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime {
         private IList<Object> _inputObjectList;
         private DataDescriptor _dataDescriptor;
 
-        private IDictionary<Object, ICollection<FieldInfo>> _updatedObjectFields = new Dictionary<Object, ICollection<FieldInfo>>();
+        private IDictionary<Object, IDictionary<FieldInfo, Object>> _updatedObjectFields = new Dictionary<Object, IDictionary<FieldInfo, Object>>();
         private IDictionary<Object, ICollection<Int32>> _updatedArrayElements = new Dictionary<Object, ICollection<Int32>>();
-        private ISet<FieldInfo> _updatedStaticFields = new HashSet<FieldInfo>();
+        private IDictionary<FieldInfo, Object> _updatedStaticFields = new Dictionary<FieldInfo, Object>();
         private IDictionary<Object, Array> _initialArraySnapshots = new Dictionary<Object, Array>();
 
         public void PerformUpdateForTask (IList<Object> resultObjectList, IList<Object> inputObjectList, IDictionary<FieldInfo, Object> staticValues, DataDescriptor dataDescriptor) {
@@ -73,28 +73,33 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime {
                 updateValue = FixupResultReference(updateValue);
 
                 // A static is only written and registered when its value differs, so two tasks
-                // writing the same value do not count as a race.
-                if (!_ExactlyEqual(updateValue, originalValue)) {
+                // writing the same value do not count as a race. A task that left it returns the
+                // value the first write of the batch replaced.
+                if (!_ExactlyEqual(updateValue, originalValue) && !_IsReplacedStaticFieldValue(fieldInfo, updateValue)) {
                     if (_IsStaticFieldUpdated(fieldInfo)) {
                         throw new Exception("Data race on static field detected");
                     }
 
                     fieldInfo.SetValue(null, updateValue);
-                    _RegisterStaticFieldUpdate(fieldInfo);
+                    _RegisterStaticFieldUpdate(fieldInfo, originalValue);
                 }
             }
         }
 
         private bool _IsStaticFieldUpdated (FieldInfo fieldInfo) {
-            return _updatedStaticFields.Contains(fieldInfo);
+            return _updatedStaticFields.ContainsKey(fieldInfo);
         }
 
-        private void _RegisterStaticFieldUpdate (FieldInfo fieldInfo) {
+        private bool _IsReplacedStaticFieldValue (FieldInfo fieldInfo, Object value) {
+            return _IsStaticFieldUpdated(fieldInfo) && _ExactlyEqual(value, _updatedStaticFields[fieldInfo]);
+        }
+
+        private void _RegisterStaticFieldUpdate (FieldInfo fieldInfo, Object replacedValue) {
             if (!fieldInfo.IsStatic) {
                 throw new Exception("Must be static field");
             }
 
-            _updatedStaticFields.Add(fieldInfo);
+            _updatedStaticFields.Add(fieldInfo, replacedValue);
         }
 
         // Helpers for updating ordinary fields.
@@ -129,28 +134,32 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime {
 
                     Object originalValue = fieldInfo.GetValue(originalObject);
 
-                    if (!_ExactlyEqual(updateValue, originalValue)) {
+                    if (!_ExactlyEqual(updateValue, originalValue) && !_IsReplacedObjectFieldValue(originalObject, fieldInfo, updateValue)) {
                         if (_IsObjectFieldUpdated(originalObject, fieldInfo)) {
                             throw new Exception("Data race on field detected");
                         }
 
                         fieldInfo.SetValue(originalObject, updateValue);
-                        _RegisterObjectFieldUpdate(originalObject, fieldInfo);
+                        _RegisterObjectFieldUpdate(originalObject, fieldInfo, originalValue);
                     }
                 }
             }
         }
 
-        private void _RegisterObjectFieldUpdate (Object originalObject, FieldInfo fieldInfo) {
+        private void _RegisterObjectFieldUpdate (Object originalObject, FieldInfo fieldInfo, Object replacedValue) {
             if (!_updatedObjectFields.ContainsKey(originalObject)) {
-                _updatedObjectFields.Add(originalObject, new List<FieldInfo>());
+                _updatedObjectFields.Add(originalObject, new Dictionary<FieldInfo, Object>());
             }
 
-            _updatedObjectFields[originalObject].Add(fieldInfo);
+            _updatedObjectFields[originalObject].Add(fieldInfo, replacedValue);
         }
 
         private bool _IsObjectFieldUpdated (Object originalObject, FieldInfo fieldInfo) {
-            return _updatedObjectFields.ContainsKey(originalObject) && _updatedObjectFields[originalObject].Contains(fieldInfo);
+            return _updatedObjectFields.ContainsKey(originalObject) && _updatedObjectFields[originalObject].ContainsKey(fieldInfo);
+        }
+
+        private bool _IsReplacedObjectFieldValue (Object originalObject, FieldInfo fieldInfo, Object value) {
+            return _IsObjectFieldUpdated(originalObject, fieldInfo) && _ExactlyEqual(value, _updatedObjectFields[originalObject][fieldInfo]);
         }
 
         /// <summary>
