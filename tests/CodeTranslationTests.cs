@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 using TELMELIN.CloudTaskParallelism.Common.Util.Exceptions;
+using TELMELIN.CloudTaskParallelism.Common.Util.Msil;
 using TELMELIN.CloudTaskParallelism.Common.Util.PortableCode;
 using TELMELIN.CloudTaskParallelism.Common.Util.PortableData;
 using Xunit;
@@ -80,6 +83,33 @@ namespace TELMELIN.CloudTaskParallelism.Tests
             Assert.Equal(calculator.Run(9), result);
             Assert.Equal(externalizer.DataDescriptor.TypeList.Count, internalizer.DataDescriptor.TypeList.Count);
             Assert.Equal(externalizer.DataDescriptor.MethodList.Count, internalizer.DataDescriptor.MethodList.Count);
+        }
+
+        [Fact]
+        public void LocalIndexesAndTokensAreReadWrittenAndEmittedAtTheirSize()
+        {
+            // ldloc.s 200, ldloc 300, ldtoken 0x02000001, ret
+            byte[] code = { 0x11, 0xC8, 0xFE, 0x0C, 0x2C, 0x01, 0xD0, 0x01, 0x00, 0x00, 0x02, 0x2A };
+            MsilByteCodeReader reader = new MsilByteCodeReader(code);
+            MsilByteCodeWriter writer = new MsilByteCodeWriter();
+            MsilByteCodeGenerator generator = new MsilByteCodeGenerator();
+            List<object> operands = new List<object>();
+
+            while (reader.HasMore())
+            {
+                OpCode opCode;
+                object operand;
+                reader.Read(out opCode, out operand);
+                operands.Add(operand);
+                writer.Write(opCode, operand);
+                generator.NewInstruction(opCode, operand);
+            }
+            ILGenerator ilGenerator = new DynamicMethod("Sized", typeof(void), Type.EmptyTypes).GetILGenerator();
+            generator.EmitCode(ilGenerator);
+
+            Assert.Equal(new object[] { (byte)200, (ushort)300, 0x02000001, null }, operands);
+            Assert.Equal(code, writer.GetByteArray());
+            Assert.Equal(code.Length, ilGenerator.ILOffset);
         }
 
         [Theory]

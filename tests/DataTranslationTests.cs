@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using TELMELIN.CloudTaskParallelism.Common.Util.Compression;
 using TELMELIN.CloudTaskParallelism.Common.Util.Exceptions;
 using TELMELIN.CloudTaskParallelism.Common.Util.PortableData;
@@ -17,6 +18,21 @@ namespace TELMELIN.CloudTaskParallelism.Tests
         public object[] Items;
     }
 
+    public class Holder
+    {
+        private Node _kept;
+
+        public Node Kept
+        {
+            get { return _kept; }
+            set { _kept = value; }
+        }
+    }
+
+    public class SubHolder : Holder
+    {
+    }
+
     public class DataTranslationTests
     {
         private static DataDescriptor _NodeDescriptor()
@@ -24,8 +40,10 @@ namespace TELMELIN.CloudTaskParallelism.Tests
             DataDescriptor descriptor = new DataDescriptor();
             descriptor.TypeList.Add(typeof(Node));
             descriptor.TypeList.Add(typeof(object[]));
+            descriptor.TypeList.Add(typeof(SubHolder));
             foreach (string name in new[] { "Shared", "Number", "Text", "Next", "Items" })
                 descriptor.FieldList.Add(typeof(Node).GetField(name));
+            descriptor.FieldList.Add(typeof(Holder).GetField("_kept", BindingFlags.Instance | BindingFlags.NonPublic));
             return descriptor;
         }
 
@@ -56,6 +74,12 @@ namespace TELMELIN.CloudTaskParallelism.Tests
             Assert.Equal(3, internalizer.ObjectList.Count);
             Assert.Equal(42L, internalizer.StaticValues[typeof(Node).GetField("Shared")]);
             Assert.Equal(42L, Node.Shared);
+
+            // A private field of a base class, and an object held where object is declared.
+            SubHolder holder = new SubHolder { Kept = new Node { Items = new object[] { "held", new Node { Number = 6 } } } };
+            portableData = new DataExternalizer(descriptor, new object[] { holder }).PortableData;
+            object[] held = ((SubHolder)new DataInternalizer(descriptor, portableData, false).ValueArray[0]).Kept.Items;
+            Assert.Equal(new object[] { "held", 6 }, new[] { held[0], ((Node)held[1]).Number });
         }
 
         [Fact]

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Xml.Serialization;
 using TELMELIN.CloudTaskParallelism.Common.Contracts.Task;
 using TELMELIN.CloudTaskParallelism.Common.Util.PortableCode;
 using TELMELIN.CloudTaskParallelism.Common.Util.PortableData;
+using TELMELIN.CloudTaskParallelism.Server.Runtime;
 using Xunit;
 
 namespace TELMELIN.CloudTaskParallelism.Tests
@@ -18,6 +20,14 @@ namespace TELMELIN.CloudTaskParallelism.Tests
         public static int Divide(int divisor)
         {
             return 100 / divisor;
+        }
+
+        public static long Spin(long count)
+        {
+            long sum = 0;
+            for (long i = 0; i < count; i++)
+                sum += i;
+            return sum;
         }
 
         /// <summary>
@@ -87,6 +97,25 @@ namespace TELMELIN.CloudTaskParallelism.Tests
 
             Assert.NotEqual(0, exitCode);
             Assert.Equal(RemoteTaskStatus.Faulted, results.Status);
+        }
+
+        [Fact]
+        public void AwaitingOnePackageLetsAnotherStart()
+        {
+            CodeExternalizer spin = new CodeExternalizer(typeof(TaskKernelTests).GetMethod("Spin"));
+            Func<long, RemoteTaskPackage> package = count => new RemoteTaskPackage { CodeList = new List<byte[]> { spin.PortableCode }, TaskList = new List<RemoteTask> { new RemoteTask { CodeIndex = 0, InputData = new DataExternalizer(spin.DataDescriptor, new object[] { count }).PortableData } } };
+            RemoteTaskScheduler scheduler = new RemoteTaskScheduler();
+            RemoteIdentifier slow = scheduler.StartTasks(package(1500000000L));
+            DateTime awaited = DateTime.MaxValue;
+            Thread awaiting = new Thread(() => { scheduler.AwaitTasks(slow); awaited = DateTime.Now; });
+
+            awaiting.Start();
+            Thread.Sleep(100);
+            scheduler.StartTasks(package(1));
+            DateTime started = DateTime.Now;
+            awaiting.Join();
+
+            Assert.True(started < awaited);
         }
 
         [Fact]

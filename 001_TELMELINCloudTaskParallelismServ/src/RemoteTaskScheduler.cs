@@ -116,26 +116,31 @@ namespace TELMELIN.CloudTaskParallelism.Server.Runtime
 		// Blocks until tasks have been completed.
 		public RemoteTaskResults AwaitTasks(RemoteIdentifier taskPackageId)
 		{
+			_ScheduledTaskPackage scheduledTaskPackage;
 			lock(_syncRoot)
 			{
 				_Check(_scheduledTaskPackages.ContainsKey(taskPackageId), 
 					   "Invalid execution handle");
 
-				_ScheduledTaskPackage scheduledTaskPackage = 
+				scheduledTaskPackage = 
 					_scheduledTaskPackages[taskPackageId];
+			}
 				
             
-				// Wait for all tasks together
-				try
-				{
-					Task.WaitAll(scheduledTaskPackage.TaskList.ToArray(),
-								 _WaitTimeoutOnGetResult);
-				}
-				catch(AggregateException)
-				{
-					// Exceptions get reported as task status "Faulted"
-				}
+			// Wait for all tasks together, outside the lock, so other packages
+			// can be started and awaited meanwhile
+			try
+			{
+				Task.WaitAll(scheduledTaskPackage.TaskList.ToArray(),
+							 _WaitTimeoutOnGetResult);
+			}
+			catch(AggregateException)
+			{
+				// Exceptions get reported as task status "Faulted"
+			}
 
+			lock(_syncRoot)
+			{
 				// Collect results together
 				RemoteTaskResults result = new RemoteTaskResults();
 				result.Status = _CollectStatus(scheduledTaskPackage);

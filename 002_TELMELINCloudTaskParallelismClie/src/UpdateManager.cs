@@ -206,9 +206,9 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime {
         // Helpers for equality.
 
         private Boolean _ExactlyEqual (Object x, Object y) {
-            // Primitives and strings are compared by value; everything else, boxed structs
-            // included, by reference.
-            if (x == null || x.GetType().IsPrimitive || x is String) {
+            // Primitives, other boxed structs and strings are compared by value; everything else
+            // by reference.
+            if (x == null || x.GetType().IsValueType || x is String) {
                 return Object.Equals(x, y);
             }
 

@@ -18,6 +18,8 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 		private XmlSerializer _outputSerializer;
 		private TraceSource _traceSource = new TraceSource("HpcExecutor.HpcScheduler");
         private IDictionary<RemoteIdentifier, HpcJob> _handleToJobMap;
+		// The map is shared by all service calls, which may run at the same time.
+		private object _syncRoot = new object();
 
 
 		public HpcScheduler()
@@ -105,7 +107,10 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 			_scheduler.SubmitJob(job, AppSettings.HpcUserName, null);
 			_TraceInformation("HPC job submitted");
 			RemoteIdentifier remoteIdentifier = _NewRemoteIdentifier();
-			_handleToJobMap.Add(remoteIdentifier, hpcJob);
+			lock (_syncRoot)
+			{
+				_handleToJobMap.Add(remoteIdentifier, hpcJob);
+			}
 			return remoteIdentifier;
 		}
 
@@ -113,7 +118,11 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 		{
 			_TraceInformation("Await tasks");
 			// Throws if the identifier is unknown or was never registered with this instance.
-			HpcJob job = _handleToJobMap[taskPackageId];
+			HpcJob job;
+			lock (_syncRoot)
+			{
+				job = _handleToJobMap[taskPackageId];
+			}
 			RemoteTaskResults results;
 			JobState jobState = _AwaitTerminationWithTimeout(job);
 			// On failure or cancellation, the output files are not read and all files are deleted.
@@ -143,6 +152,14 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 			else
 			{
 				results = new RemoteTaskResults { Status = RemoteTaskStatus.Running };
+			}
+			// An ended job's files are gone, so its identifier is unknown from now on.
+			if (results.Status != RemoteTaskStatus.Running)
+			{
+				lock (_syncRoot)
+				{
+					_handleToJobMap.Remove(taskPackageId);
+				}
 			}
 			return results;
 		}

@@ -33,11 +33,15 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.DataStructures
         }
 
         /// <summary>
-        /// If the right key already exists the second Add throws after the first has succeeded,
-        /// leaving the left entry without a reverse entry.
+        /// The right key is checked first, so a duplicate on either side throws before anything is
+        /// added.
         /// </summary>
         public void Add( TLeft left, TRight right )
         {
+            if ( _rightToLeft.ContainsKey( right ) )
+            {
+                throw new ArgumentException( "Right key already exists" );
+            }
             _leftToRight.Add( left, right );
             _rightToLeft.Add( right, left );
         }

@@ -228,7 +228,8 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
                 }
                 else if ( operandType == typeof(ushort) )
                 {
-                    ilGenerator.Emit( opCode, (ushort)operand );
+                    // ILGenerator takes a 2-byte operand only as a short.
+                    ilGenerator.Emit( opCode, (short)(ushort)operand );
                 }
                 else if ( operandType == typeof(float) )
                 {

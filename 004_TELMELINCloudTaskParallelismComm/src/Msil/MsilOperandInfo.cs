@@ -25,14 +25,15 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
             _Register( OperandType.ShortInlineI, typeof(sbyte), 1 );
             _Register( OperandType.InlineR, typeof(double), 8 );
             _Register( OperandType.ShortInlineR, typeof(float), 4 );
-            // Metadata tokens, local indexes and branch offsets are all carried as raw 4-byte
-            // ints.
+            // Metadata tokens and long branch offsets are carried as raw 4-byte ints, local and
+            // argument indexes as unsigned 2-byte and 1-byte ones.
             _Register( OperandType.InlineString, typeof(int), 4 );
             _Register( OperandType.InlineMethod, typeof(int), 4 );
             _Register( OperandType.InlineType, typeof(int), 4 );
             _Register( OperandType.InlineField, typeof(int), 4 );
-            _Register( OperandType.InlineVar, typeof(int), 4 );
-            _Register( OperandType.ShortInlineVar, typeof(sbyte), 1 );
+            _Register( OperandType.InlineTok, typeof(int), 4 );
+            _Register( OperandType.InlineVar, typeof(ushort), 2 );
+            _Register( OperandType.ShortInlineVar, typeof(byte), 1 );
             _Register( OperandType.InlineBrTarget, typeof(int), 4 );
             // Short branch offsets are signed single bytes.
             _Register( OperandType.ShortInlineBrTarget, typeof(sbyte), 1 );

@@ -32,6 +32,8 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
             { OpCodes.Mkrefany, MsilTokenType.Type },
             { OpCodes.Refanyval, MsilTokenType.Type },
             { OpCodes.Sizeof, MsilTokenType.Type },
+            // The token of typeof; a field or method token here fails to resolve as a type.
+            { OpCodes.Ldtoken, MsilTokenType.Type },
             { OpCodes.Newobj, MsilTokenType.Method },
             { OpCodes.Jmp, MsilTokenType.Method },
             { OpCodes.Ldftn, MsilTokenType.Method },

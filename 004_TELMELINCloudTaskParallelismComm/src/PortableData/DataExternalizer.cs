@@ -146,19 +146,20 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.PortableData
         }
 
         /// <summary>
-        /// Queues array elements and descriptor-listed field values that may be objects; predefined
-        /// element and field types are skipped because they are written inline as values.
+        /// Queues array elements and descriptor-listed field values that are objects; values of
+        /// predefined types are skipped because they are written inline as values. Object is
+        /// predefined too, but an element or field declared as object may hold any object.
         /// </summary>
         private void _CollectReferencesInsideObject(Queue<object> pendingQueue, object current)
         {
             if (current is Array)
             {
                 Type elementType = current.GetType().GetElementType();
-                if (!_predefinedTypes.IsDefined(elementType))
+                if (!_predefinedTypes.IsDefined(elementType) || elementType == typeof(object))
                 {
                     foreach (Object arrayElementValue in (Array)current)
                     {
-                        if (arrayElementValue != null)
+                        if ((arrayElementValue != null) && (!_predefinedTypes.IsDefined(arrayElementValue.GetType())))
                         {
                             pendingQueue.Enqueue(arrayElementValue);
                         }
@@ -166,15 +167,16 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.PortableData
                 }
             }
             // Arrays are also scanned for fields, but only fields listed in the descriptor are
-            // followed, so other fields neither add objects nor are written.
-            foreach (FieldInfo field in current.GetType().
-                GetFields(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+            // followed, so other fields neither add objects nor are written. Matching on the
+            // declaring type, as _CollectObjectsWithField does, finds the private fields of base
+            // types too, which GetFields leaves out.
+            foreach (FieldInfo field in _dataDescriptor.FieldList)
             {
-                if (_dataDescriptor.FieldList.Contains(field) && 
-                   (!_predefinedTypes.IsDefined(field.FieldType)))
+                if (field.DeclaringType.IsInstanceOfType(current) && 
+                   (!_predefinedTypes.IsDefined(field.FieldType) || field.FieldType == typeof(object)))
                 {
                     Object fieldValue = field.GetValue(current);
-                    if (fieldValue != null)
+                    if ((fieldValue != null) && (!_predefinedTypes.IsDefined(fieldValue.GetType())))
                     {
                         pendingQueue.Enqueue(fieldValue);
                     }
