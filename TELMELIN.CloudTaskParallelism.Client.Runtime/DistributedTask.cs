@@ -104,7 +104,7 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime {
         /// <summary>
         /// Throws unless the task is Created, so the same task cannot be sent twice.
         /// </summary>
-        internal void SetStated () {
+        internal void SetStarted () {
             lock (_syncObject) {
                 if (_status != TaskStatus.Created)
                     throw new Exception("Invalid task state");

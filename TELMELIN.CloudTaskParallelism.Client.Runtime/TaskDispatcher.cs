@@ -161,7 +161,7 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime
                 taskPackage.TaskList.Add(remoteTask);
 
                 // Update local task status.
-                task.SetStated();
+                task.SetStarted();
             }
 
             return taskPackage;

@@ -35,13 +35,10 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime {
 
             // Update each object in _inputObjectList using the corresponding counterpart in _resultObjectList.
             for (Int32 i = 0; i < _inputObjectList.Count; i++) {
-                // The names are swapped here, and _UpdateSingleObject swaps its parameters in the
-                // same way, so in effect the local input object is written and the result object
-                // is read.
-                Object originalObject = _resultObjectList[i];
-                Object updatedObject = _inputObjectList[i];
+                Object updatedObject = _resultObjectList[i];
+                Object originalObject = _inputObjectList[i];
 
-                _UpdateSingleObject(originalObject, updatedObject);
+                _UpdateSingleObject(updatedObject, originalObject);
             }
 
             _UpdateStaticValues(staticValues);

@@ -25,12 +25,12 @@ namespace TELMELIN.CloudTaskParallelism.Server.Hpc.TaskKernel
             String resultDataFileName = args[1];
             // The input file must already exist, while the output file is created or truncated
             // before any task runs, so a failed run can leave it empty.
-            using (Stream inputDataSteam = File.Open(inputDataFileName, FileMode.Open))
-            using (Stream resultDataSteam = File.Open(resultDataFileName, FileMode.Create))
+            using (Stream inputDataStream = File.Open(inputDataFileName, FileMode.Open))
+            using (Stream resultDataStream = File.Open(resultDataFileName, FileMode.Create))
             {
-                // Read RemoteTaskPackage package from 'inputDataSteam'
+                // Read RemoteTaskPackage package from 'inputDataStream'
                 var inputDataSerializer = new XmlSerializer(typeof(RemoteTaskPackage));
-                var package = (RemoteTaskPackage)inputDataSerializer.Deserialize(inputDataSteam);
+                var package = (RemoteTaskPackage)inputDataSerializer.Deserialize(inputDataStream);
 
                 // Trace
                 _Trace("Tasks read");
@@ -45,7 +45,7 @@ namespace TELMELIN.CloudTaskParallelism.Server.Hpc.TaskKernel
                 // Trace
                 _Trace("Tasks scheduled");
 
-                // Wait for taks to finish
+                // Wait for tasks to finish
                 RemoteTaskResults results = taskScheduler.AwaitTasks(remoteIdentifier);
                 // AwaitTasks can return while the tasks are still running, so it is called again
                 // until the status is no longer Running; only a finished result is written out.
@@ -58,9 +58,9 @@ namespace TELMELIN.CloudTaskParallelism.Server.Hpc.TaskKernel
                 // Trace
                 _Trace(String.Format("Tasks terminated: total time {0} ms", (endTime - startTime).TotalMilliseconds));
 
-                // Write RemoteTaskResults package to 'resultDataSteam'
+                // Write RemoteTaskResults package to 'resultDataStream'
                 var resultDataSerializer = new XmlSerializer(typeof(RemoteTaskResults));
-                resultDataSerializer.Serialize(resultDataSteam, results);
+                resultDataSerializer.Serialize(resultDataStream, results);
 
                 // A package that did not complete fails the HPC task, and with it the job.
                 if (results.Status != RemoteTaskStatus.Completed)
