@@ -182,9 +182,7 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime
             DataDescriptor dataDescriptor = _codeRegistry.GetDataDescriptor(methodInfo);
 
             // Creates the externalizer and serializes parameters in the object graph rooted by arguments.
-            DataExternalizer dataExternalizer = new DataExternalizer(dataDescriptor, arguments);
-
-            return dataExternalizer;
+            return new DataExternalizer(dataDescriptor, arguments);
         }
 
         private void _InternalizeTasks(RemoteTaskResults executionStatus, IList<DistributedTask> tasks, IList<_TaskInvocationState> taskInvocationStates)
@@ -222,7 +220,7 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime
                     updateManager.PerformUpdateForTask(internalizer.ObjectList, invocationState.ObjectList, internalizer.StaticValues, dataDescriptor);
 
                     // Use the updated result reference.
-                    Object updateValue = ((Object[])internalizer.ValueArray)[0];
+                    Object updateValue = internalizer.ValueArray[0];
 
                     // A result that refers to an argument object resolves to the caller's own
                     // instance.
@@ -245,7 +243,7 @@ namespace TELMELIN.CloudTaskParallelism.Client.Runtime
             // actions.
             DataInternalizer internalizer = new DataInternalizer(dataDescriptor, portableData, false);
 
-            if (((Object[])internalizer.ValueArray).Length != 1)
+            if (internalizer.ValueArray.Length != 1)
             {
                 throw new Exception("Invalid number of result objects");
             }

@@ -79,10 +79,8 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 				{
 					numberOfTasks = taskPackage.TaskList.Count - (numberOfTaskPartitions - 1) * numberOfTasksPerPartitions;
 				}
-				List<RemoteTask> taskList;
-				taskList = taskPackage.TaskList;
 				// Every partition carries the full code list but only its own slice of tasks.
-				RemoteTaskPackage partitionTaskPackage = new RemoteTaskPackage { CodeList = taskPackage.CodeList, TaskList = taskList.GetRange(partitionId * numberOfTasksPerPartitions, numberOfTasks) };
+				RemoteTaskPackage partitionTaskPackage = new RemoteTaskPackage { CodeList = taskPackage.CodeList, TaskList = taskPackage.TaskList.GetRange(partitionId * numberOfTasksPerPartitions, numberOfTasks) };
 				string inputFilePath = _GetInputFilePath();
 				string outputFilePath = _GetOutputFilePath();
 				hpcJob.InputFilePaths.Add(inputFilePath);
@@ -200,8 +198,7 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 
 		private RemoteIdentifier _NewRemoteIdentifier()
 		{
-			RemoteIdentifier remoteIdentifier = new RemoteIdentifier { GUID = Guid.NewGuid().ToString() };
-			return remoteIdentifier;
+			return new RemoteIdentifier { GUID = Guid.NewGuid().ToString() };
 		}
 
 		private string _GetInputFilePath()
@@ -216,7 +213,7 @@ namespace TELMELIN.CloudTaskParallelism.Server.HpcExecutor
 
 		private string _GetDistinctId()
 		{
-			return string.Format("{0}", Guid.NewGuid());
+			return Guid.NewGuid().ToString();
 		}
 
 		private void _TraceInformation(string message)

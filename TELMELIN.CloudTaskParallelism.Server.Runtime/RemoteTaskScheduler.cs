@@ -52,7 +52,7 @@ namespace TELMELIN.CloudTaskParallelism.Server.Runtime
 
 					Task<object[]> newTask = _CreateTask(
 						codeInternalizer.TaskMethod,
-						(object[]) dataInternalizer.ValueArray);
+						dataInternalizer.ValueArray);
 
 					newScheduledTaskPackage.DataDescriptorList.Add(
 						dataDescriptor);

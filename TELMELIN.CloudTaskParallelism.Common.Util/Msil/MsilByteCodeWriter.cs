@@ -62,7 +62,7 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
         /// Writes big-endian opcode bytes, so for example 0xFE01 becomes FE then 01, which is the
         /// order _ReadOpCode expects.
         /// </summary>
-        public void _WriteOpCode( OpCode opCode )
+        private void _WriteOpCode( OpCode opCode )
         {
             short value = opCode.Value;
 
@@ -78,7 +78,7 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
         /// Must mirror _ReadOperand exactly, type by type, or bytes written here will be misread
         /// later.
         /// </summary>
-        public void _WriteOperand( OpCode opCode, object operand )
+        private void _WriteOperand( OpCode opCode, object operand )
         {
             if ( opCode.OperandType == OperandType.InlineSwitch )
             {
@@ -133,7 +133,7 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.Msil
         /// <summary>
         /// Layout: a 4-byte count followed by one 4-byte signed offset per target.
         /// </summary>
-        public void _WriteSwitchOperand( MsilSwitchOperand switchOperand )
+        private void _WriteSwitchOperand( MsilSwitchOperand switchOperand )
         {
             uint numJumps = (uint)switchOperand.Jumps.Length;
             _writer.WriteUInt32( numJumps );

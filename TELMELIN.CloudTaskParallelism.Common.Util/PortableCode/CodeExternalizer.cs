@@ -417,16 +417,16 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.PortableCode
                 MethodInfo methodInfo = (MethodInfo)methodBase;
 
                 if (methodInfo.ReturnType == typeof(void))
-                    _writer.WriteByte((byte)BoolCode.False);
+                    _writer.WriteByte(BoolCode.False);
                 else
                 {
-                    _writer.WriteByte((byte)BoolCode.True);
+                    _writer.WriteByte(BoolCode.True);
                     _GenerateTypeRef(methodInfo.ReturnType);
                 }
             }
             else if (methodBase is ConstructorInfo)
             {
-                _writer.WriteByte((byte)BoolCode.False);
+                _writer.WriteByte(BoolCode.False);
             }
             else
             {

@@ -119,7 +119,7 @@ namespace TELMELIN.CloudTaskParallelism.Common.Util.PortableData
                 if (objType.IsArray)
                 {
                     int length = _ReadCount();
-                    System.Reflection.ConstructorInfo ctor =
+                    ConstructorInfo ctor =
                       objType.GetConstructor(new Type[] { typeof(int) });
                     Object uninitializedArray = ctor.Invoke(new object[] { length });
                     _objectList.Add(uninitializedArray);
